@@ -236,7 +236,10 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
                             return allAddresses.ToArray();
                         }
 
-                        allAddresses.Add(iaddr);
+                        if (isIPAnyAddress)
+                        {
+                            allAddresses.Add(iaddr);
+                        }
                     }
 
                     if (allAddresses.Count > 0)
