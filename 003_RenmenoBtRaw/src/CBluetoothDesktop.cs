@@ -17,7 +17,7 @@ namespace RenmenoBtRaw
     {
         /// <summary>
         /// Static, so it is shared by every instance: one Disconnect stops the read pump of all of
-        /// them. Connect never resets it.
+        /// them. Connect clears it before it starts its read pump.
         /// </summary>
         public static bool bPumpShutdown = false;
         public static AutoResetEvent evtShutdown = new AutoResetEvent(false);
@@ -66,7 +66,7 @@ namespace RenmenoBtRaw
         public CBluetoothDesktop()
         {   dtLastSend = DateTime.Now; }
         ~CBluetoothDesktop()
-        { Disconnect(); }
+        { if (s != null) { Disconnect(); } }
 
         public System.Exception exLastConnectException = null;
         /// <summary>
@@ -117,6 +117,7 @@ namespace RenmenoBtRaw
                         System.Threading.Thread.Sleep(2000);
                     }
                 }   //End While
+                bPumpShutdown = false;
                 Thread objReadPumpThread = new Thread(ReadPump);
                 objReadPumpThread.Name = "BlueTooth_RecvPump";
                 objReadPumpThread.Start();

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
@@ -185,6 +188,52 @@ namespace RENMENO.Tests
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ownerThread);
             Assert.Equal(ownerThread, invokedOn);
             Assert.Equal(ownerThread, invokedOnOwner);
+        }
+    }
+
+    public class BluetoothLinkTests
+    {
+        [Fact]
+        public void FramesGoToTheDeviceAndComeBackAcrossAReconnect()
+        {
+            var freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            Environment.SetEnvironmentVariable("RENMENO_BT_PORT", ((IPEndPoint)freePort.LocalEndpoint).Port.ToString());
+            freePort.Stop();
+            new Thread(() => RenmenoBtRaw.DeviceStandIn.Program.Main()) { IsBackground = true }.Start();
+
+            var received = new BlockingCollection<CRenmenoPacket>();
+            var statusMessages = new List<string>();
+            var link = new CBluetoothDesktop();
+            link.ReceivedRenmenoPacket += (sender, packet) => received.Add(packet);
+            link.evtStatusMessage += (sender, message) => statusMessages.Add(message);
+            var frame = RenmenoPacketTests.Frame(RenmenoPacketTests.Block("123456789", 0x6E, 0x90));
+            CRenmenoPacket echo;
+
+            link.Connect(CBluetoothDesktop.baSENSOR);
+            link.Send(new CRenmenoPacket(frame, true));
+            Assert.True(received.TryTake(out echo, 5000));
+            Assert.Equal(frame, echo.ToByteArray());
+            Assert.Equal(0, echo.triCheckdigitFailed);
+            Assert.Equal(new ulong[] { 1, (ulong)frame.Length, 1, (ulong)frame.Length },
+                         new[] { link.iNoOfPacketsSent, link.iNoOfBytesSent, link.iNoOfPacketsRecv, link.iNoOfBytesRecv });
+
+            link.Disconnect();
+            link.Connect(CBluetoothDesktop.baSENSOR);
+            link.Send(frame);
+            Assert.True(received.TryTake(out echo, 5000));
+            Assert.Equal(frame, echo.ToByteArray());
+            link.Disconnect();
+            Thread.Sleep(200);
+            Assert.DoesNotContain(statusMessages, message => message.StartsWith("Failed to received messages"));
+        }
+
+        [Fact]
+        public void AnInstanceThatNeverConnectedIsFinalizedQuietly()
+        {
+            new CBluetoothDesktop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
     }
 }
