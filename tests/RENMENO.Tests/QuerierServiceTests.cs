@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Remoting.Channels;
@@ -103,12 +104,17 @@ namespace RENMENO.Tests
             _service = service;
         }
 
-        private static bool ChecksumIsValid(byte[] message)
+        /// <summary>
+        /// The message's type, max response time and group field, and a valid Internet checksum.
+        /// </summary>
+        private static void AssertIgmp(byte[] message, byte type, byte maxResponseTime, params byte[] group)
         {
+            Assert.NotNull(message);
+            Assert.Equal(new[] { type, maxResponseTime }.Concat(group), new[] { message[0], message[1] }.Concat(message.Skip(4)));
             int sum = 0;
             for (int i = 0; i < message.Length; i += 2) { sum += (message[i] << 8) | message[i + 1]; }
             while ((sum >> 16) != 0) { sum = (sum & 0xFFFF) + (sum >> 16); }
-            return sum == 0xFFFF;
+            Assert.Equal(0xFFFF, sum);
         }
 
         [Fact]
@@ -125,15 +131,8 @@ namespace RENMENO.Tests
         {
             _service.Querier.SendingIgmpQueries(2, 0, 1, "lo", "239.1.2.3", 100);
 
-            var query = _service.Receive(0x11, "239.1.2.3", 5);
-            Assert.NotNull(query);
-            Assert.Equal(new byte[] { 0x11, 100, 239, 1, 2, 3 }, new[] { query[0], query[1], query[4], query[5], query[6], query[7] });
-            Assert.True(ChecksumIsValid(query));
-
-            var leave = _service.Receive(0x17, "224.0.0.2", 20);
-            Assert.NotNull(leave);
-            Assert.Equal(new byte[] { 0x17, 0, 239, 1, 2, 3 }, new[] { leave[0], leave[1], leave[4], leave[5], leave[6], leave[7] });
-            Assert.True(ChecksumIsValid(leave));
+            AssertIgmp(_service.Receive(0x11, "239.1.2.3", 5), 0x11, 100, 239, 1, 2, 3);
+            AssertIgmp(_service.Receive(0x17, "224.0.0.2", 20), 0x17, 0, 239, 1, 2, 3);
         }
 
         [Fact]
@@ -141,10 +140,7 @@ namespace RENMENO.Tests
         {
             _service.Querier.SendingIgmpQueries(1, 0, 1, "lo", "239.1.2.3", 100);
 
-            var query = _service.Receive(0x11, "224.0.0.1", 5);
-            Assert.NotNull(query);
-            Assert.Equal(new byte[] { 0x11, 0, 0, 0, 0, 0 }, new[] { query[0], query[1], query[4], query[5], query[6], query[7] });
-            Assert.True(ChecksumIsValid(query));
+            AssertIgmp(_service.Receive(0x11, "224.0.0.1", 5), 0x11, 0, 0, 0, 0, 0);
         }
 
         [Fact]
