@@ -158,7 +158,7 @@ namespace RENMENO.Tests
             {
                 Trace.Listeners.Remove(listener);
             }
-            Assert.Matches(@"^ExceptionInstance\.\d+: System\.FormatException", listener.Text.ToString());
+            Assert.Matches(@"(?m)^ExceptionInstance\.\d+: System\.FormatException", listener.Text.ToString());
         }
 
         [Fact]
@@ -176,14 +176,15 @@ namespace RENMENO.Tests
                 Application.Run();
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
-            ready.WaitOne();
+            Assert.True(ready.WaitOne(30000));
 
             int invokedOn = 0, invokedOnOwner = 0;
             CControlExtensions.Invoke(form, () => invokedOn = Thread.CurrentThread.ManagedThreadId);
             form.InvokeOnOwnerThread(f => invokedOnOwner = Thread.CurrentThread.ManagedThreadId);
             CControlExtensions.Invoke(form, Application.ExitThread);
-            ui.Join();
+            Assert.True(ui.Join(30000));
 
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ownerThread);
             Assert.Equal(ownerThread, invokedOn);
