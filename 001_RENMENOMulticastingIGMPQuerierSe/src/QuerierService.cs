@@ -221,7 +221,7 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
                 IPAddress ipAddress;
                 if (IPAddress.TryParse(nic, out ipAddress))
                 {
-                    var isIPAnyAddress = ipAddress == IPAddress.Any;
+                    var isIPAnyAddress = ipAddress.Equals(IPAddress.Any);
 
                     foreach(var iaddr in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
                     {
@@ -299,16 +299,17 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
         {
             try
             {
-                _queryProtocolVersion = (IgmpVersion)((byte)igmpVersion);
-                _queryEndTime = DateTime.Now.AddSeconds(timespan + 10 /*compensate delay*/);
-                _maxResponseTimeMsec = maxRespTime;
-
-                if (!IPAddress.TryParse(multicastIp, out _multicastGroup))
+                IPAddress multicastGroup;
+                if (!IPAddress.TryParse(multicastIp, out multicastGroup))
                 {
                     throw new InvalidOperationException("Could not parse the multicast group.");
                 }
 
                 _sourceIpAddresses = new List<IPAddress>(ParseNetworkInterface(nic, this));
+                _multicastGroup = multicastGroup;
+                _queryProtocolVersion = (IgmpVersion)((byte)igmpVersion);
+                _queryEndTime = DateTime.Now.AddSeconds(timespan + 10 /*compensate delay*/);
+                _maxResponseTimeMsec = maxRespTime;
                 
                 _igmpQuerierTimer.Interval = delay * 1000;
                 _igmpQuerierTimer.Start();

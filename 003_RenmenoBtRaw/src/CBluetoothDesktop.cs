@@ -66,7 +66,7 @@ namespace RenmenoBtRaw
         public CBluetoothDesktop()
         {   dtLastSend = DateTime.Now; }
         ~CBluetoothDesktop()
-        { if (s != null) { Disconnect(); } }
+        { if (bConnected) { Disconnect(); } }
 
         public System.Exception exLastConnectException = null;
         /// <summary>
@@ -195,7 +195,6 @@ namespace RenmenoBtRaw
                 string strMsg = string.Format("Failed to received messages (pump).");
                 Debug.Print(strMsg + " Exception " + ex);
                 if (evtStatusMessage != null) { evtStatusMessage(this, strMsg + " Message: " + ex.Message); }
-                throw;
             }
         }
 
@@ -210,17 +209,19 @@ namespace RenmenoBtRaw
                 List<byte> lstbMessage = new List<byte>();                
                 byte[] abBuffer = new byte[1];
                 int iBytesRead = s.Read(abBuffer, 0, 1);
-                if (abBuffer[0] != 0x7E)
+                while (abBuffer[0] != 0x7E)
                 {
-                  // There is no resync. The exception ends the read pump, so a single stray byte
-                  // stops all receiving.
-                  throw (new System.Exception("Misaligned."));
+                  // Skips a stray byte to resync on the next frame start; only the stream's end
+                  // stops it.
+                  if (iBytesRead <= 0) { throw (new System.IO.EndOfStreamException()); }
+                  iBytesRead = s.Read(abBuffer, 0, 1);
                 }
                 lstbMessage.Add(0x7E);
 
                 int iMessageLengthMinusChecksum;
                 byte[] abBufferMessageLength = new byte[2];
                 iBytesRead = s.Read(abBufferMessageLength, 0, 2);
+                if (iBytesRead == 1) { s.Read(abBufferMessageLength, 1, 1); }
                 iMessageLengthMinusChecksum = (int)abBufferMessageLength[0];
                 iMessageLengthMinusChecksum -= 3;
                 lstbMessage.AddRange(abBufferMessageLength);
@@ -231,9 +232,8 @@ namespace RenmenoBtRaw
                 while (iOffset < iMessageLengthMinusChecksum)
                 {
                     iBytesRead = s.Read(abBufferMessage, iOffset, iMessageLengthMinusChecksum - iOffset);
-                    // When the stream ends, the loop stops early and the array is returned still
-                    // padded with zeroes to the full length.
-                    if (iBytesRead <= 0) { break; }
+                    // When the stream ends mid-frame, the incomplete frame is not returned.
+                    if (iBytesRead <= 0) { throw (new System.IO.EndOfStreamException()); }
                     iOffset += iBytesRead;
                 }
                 lstbMessage.AddRange(abBufferMessage);

@@ -144,15 +144,25 @@ namespace RENMENO.Tests
         }
 
         [Fact]
-        public void BadGroupOrUnknownNicComesBackToTheClient()
+        public void BadGroupOrUnknownNicComesBackToTheClientAndLeavesTheRunningQuery()
         {
+            _service.Querier.SendingIgmpQueries(2, 0, 1, "lo", "239.1.2.3", 100);
+            Assert.NotNull(_service.Receive(0x11, "239.1.2.3", 5));
+
             var badGroup = Assert.Throws<InvalidOperationException>(
                 () => _service.Querier.SendingIgmpQueries(2, 0, 1, "lo", "239.1.2.x", 100));
             Assert.Equal("Could not parse the multicast group.", badGroup.Message);
 
             var unknownNic = Assert.Throws<InvalidOperationException>(
-                () => _service.Querier.SendingIgmpQueries(2, 0, 1, "no-such-nic", "239.1.2.3", 100));
+                () => _service.Querier.SendingIgmpQueries(2, 0, 1, "no-such-nic", "239.1.2.4", 100));
             Assert.Equal("Not found the network interface.", unknownNic.Message);
+
+            // An address that is not one of the host's is not a nic either.
+            var otherAddress = Assert.Throws<InvalidOperationException>(
+                () => _service.Querier.SendingIgmpQueries(1, 0, 1, "127.0.0.2", "239.1.2.4", 100));
+            Assert.Equal("Not found the network interface.", otherAddress.Message);
+
+            AssertIgmp(_service.Receive(0x11, "239.1.2.3", 5), 0x11, 100, 239, 1, 2, 3);
         }
     }
 }

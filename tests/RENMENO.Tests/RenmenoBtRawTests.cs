@@ -220,21 +220,73 @@ namespace RENMENO.Tests
                          new[] { link.iNoOfPacketsSent, link.iNoOfBytesSent, link.iNoOfPacketsRecv, link.iNoOfBytesRecv });
 
             link.Disconnect();
+            // Another instance, connected and disconnected, is finalized once link is connected again.
+            var other = new Thread(() => { var gone = new CBluetoothDesktop(); gone.Connect(CBluetoothDesktop.baSENSOR); gone.Disconnect(); });
+            other.Start();
+            other.Join();
+            Thread.Sleep(200);
             link.Connect(CBluetoothDesktop.baSENSOR);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             link.Send(frame);
             Assert.True(received.TryTake(out echo, 5000));
             Assert.Equal(frame, echo.ToByteArray());
+            link.Send(frame);
+            Assert.True(received.TryTake(out echo, 5000));
             link.Disconnect();
             Thread.Sleep(200);
             Assert.DoesNotContain(statusMessages, message => message.StartsWith("Failed to received messages"));
         }
 
+        /// <summary>
+        /// The example program against a device that answers its two frames with a stray byte, the
+        /// first frame with its two length bytes split across reads, and a frame cut off by the end
+        /// of the link.
+        /// </summary>
+        [Fact]
+        public void StrayBytesAreSkippedASplitLengthIsJoinedAndAFrameCutOffEndsThePumpQuietly()
+        {
+            var device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            var frame = RenmenoPacketTests.Frame(RenmenoPacketTests.Block("123456789", 0x6E, 0x90));
+            var hex = BitConverter.ToString(frame).Replace("-", "");
+            var start = new ProcessStartInfo("mono", String.Format("\"{0}\" {1} {1}",
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BtRawExample.exe"), hex)) { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["RENMENO_BT_PORT"] = ((IPEndPoint)device.LocalEndpoint).Port.ToString();
+            var example = Process.Start(start);
+
+            var accepted = device.AcceptTcpClientAsync();
+            Assert.True(accepted.Wait(30000));
+            using (var client = accepted.Result)
+            {
+                var stream = client.GetStream();
+                Assert.Equal(2 * frame.Length, new BinaryReader(stream).ReadBytes(2 * frame.Length).Length);
+                client.NoDelay = true;
+                stream.Write(new byte[] { 0x00, frame[0], frame[1] }, 0, 3);
+                Thread.Sleep(300);
+                stream.Write(frame, 2, frame.Length - 2);
+                stream.Write(frame, 0, 10);
+            }
+            device.Stop();
+
+            Assert.True(example.WaitForExit(30000));
+            var output = example.StandardOutput.ReadToEnd();
+            Assert.Equal(0, example.ExitCode);
+            Assert.Equal(new[] { "Received 31 bytes, checksum right" }, output.Split('\n').Where(line => line.StartsWith("Received")));
+            Assert.Contains("Status: Failed to received messages (pump).", output);
+        }
+
         [Fact]
         public void AnInstanceThatNeverConnectedIsFinalizedQuietly()
         {
-            new CBluetoothDesktop();
+            var statusMessages = new ConcurrentQueue<string>();
+            // Made on a thread of its own, so that no stack still refers to it when it is collected.
+            var maker = new Thread(() => new CBluetoothDesktop().evtStatusMessage += (sender, message) => statusMessages.Enqueue(message));
+            maker.Start();
+            maker.Join();
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Assert.Empty(statusMessages);
         }
     }
 }
