@@ -35,7 +35,7 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
 
         private List<IPAddress> _sourceIpAddresses;
         private IPAddress _multicastGroup;
-        private byte _maxResponseTimeMsec;
+        private byte _maxResponseTime;
         private DateTime _queryEndTime;
         private IgmpVersion _queryProtocolVersion;
 
@@ -307,9 +307,9 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
 
                 _sourceIpAddresses = new List<IPAddress>(ParseNetworkInterface(nic, this));
                 _multicastGroup = multicastGroup;
-                _queryProtocolVersion = (IgmpVersion)((byte)igmpVersion);
+                _queryProtocolVersion = (IgmpVersion)igmpVersion;
                 _queryEndTime = DateTime.Now.AddSeconds(timespan + 10 /*compensate delay*/);
-                _maxResponseTimeMsec = maxRespTime;
+                _maxResponseTime = maxRespTime;
                 
                 _igmpQuerierTimer.Interval = delay * 1000;
                 _igmpQuerierTimer.Start();
@@ -339,7 +339,7 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
                     if (_queryProtocolVersion == IgmpVersion.Two)
                     {
                         _sourceIpAddresses.ForEach(ip => IgmpManager.SendV2Leave(ip,
-                                                                                _maxResponseTimeMsec,
+                                                                                _maxResponseTime,
                                                                                 _multicastGroup));
                     }
 
@@ -353,7 +353,7 @@ namespace RENMENO.Multicasting.IGMP.QuerierService
                         break;
                     default:
                         _sourceIpAddresses.ForEach(ip => IgmpManager.SendV2Query(ip,
-                                                                                _maxResponseTimeMsec,
+                                                                                _maxResponseTime,
                                                                                 _multicastGroup));
                         break;
                 }
