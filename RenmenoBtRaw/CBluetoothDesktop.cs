@@ -25,7 +25,7 @@ namespace RenmenoBtRaw
         private BluetoothAddress objBluetoothAddress;
         BluetoothClient objBluetoothClient = null;
         BluetoothEndPoint objBluetoothEndPoint = null;
-        private Stream s = null;
+        private Stream objStream = null;
         public bool bConnected = false;
 
         public DateTime dtmConnected;
@@ -78,7 +78,6 @@ namespace RenmenoBtRaw
             System.Guid objServiceClass;
             int iCmdCount;
             BluetoothEndPoint objLocalEndPoint;
-            System.Exception ex;
             string strMsg;
 
             try
@@ -101,13 +100,12 @@ namespace RenmenoBtRaw
                         // only the first 6.
                         if (abAddrLocal.Length > 6) { abAddrLocal = CRenmenoPacket.abSplit(abAddrLocal, 0, 6); }   //Wants 6-bytes.
 
-                        s = objBluetoothClient.GetStream();
+                        objStream = objBluetoothClient.GetStream();
                         bConnected = true;
                         dtmConnected = DateTime.Now;
                     }
-                    catch (System.Exception exx)
+                    catch (System.Exception ex)
                     {
-                        ex = exx;
                         exLastConnectException = ex;
                         iCmdCount++;
 
@@ -123,9 +121,8 @@ namespace RenmenoBtRaw
                 objReadPumpThread.Start();
                 objReadPumpThread = null;
             }
-            catch (System.Exception exz)
+            catch (System.Exception)
             {
-                ex = exz;
                 strMsg = string.Format("Failed to connect.");
                 Debug.Print(strMsg);
                 if (evtStatusMessage != null) { evtStatusMessage(this, strMsg); }
@@ -152,7 +149,7 @@ namespace RenmenoBtRaw
                 dtLastSend = DateTime.Now;
                 iNoOfPacketsSent += 1;
                 iNoOfBytesSent += (ulong)abRenmenoPacket.Length;
-                s.Write(abRenmenoPacket, 0, abRenmenoPacket.Length);
+                objStream.Write(abRenmenoPacket, 0, abRenmenoPacket.Length);
                 // Parses the outgoing bytes again only to log a checksum mismatch; the bytes are
                 // already written by this point.
                 CRenmenoPacket objPacket = new CRenmenoPacket(abRenmenoPacket, true);   //Verify outgoing checksums;
@@ -171,7 +168,7 @@ namespace RenmenoBtRaw
 
         public void Flush()
         {
-            s.Flush();
+            objStream.Flush();
         }
 
         private void ReadPump()
@@ -208,21 +205,21 @@ namespace RenmenoBtRaw
             {
                 List<byte> lstbMessage = new List<byte>();                
                 byte[] abBuffer = new byte[1];
-                int iBytesRead = s.Read(abBuffer, 0, 1);
+                int iBytesRead = objStream.Read(abBuffer, 0, 1);
                 while (abBuffer[0] != 0x7E)
                 {
                   // Skips a stray byte to resync on the next frame start; only the stream's end
                   // stops it.
                   if (iBytesRead <= 0) { throw (new System.IO.EndOfStreamException()); }
-                  iBytesRead = s.Read(abBuffer, 0, 1);
+                  iBytesRead = objStream.Read(abBuffer, 0, 1);
                 }
                 lstbMessage.Add(0x7E);
 
                 int iMessageLengthMinusChecksum;
                 byte[] abBufferMessageLength = new byte[2];
-                iBytesRead = s.Read(abBufferMessageLength, 0, 2);
-                if (iBytesRead == 1) { s.Read(abBufferMessageLength, 1, 1); }
-                iMessageLengthMinusChecksum = (int)abBufferMessageLength[0];
+                iBytesRead = objStream.Read(abBufferMessageLength, 0, 2);
+                if (iBytesRead == 1) { objStream.Read(abBufferMessageLength, 1, 1); }
+                iMessageLengthMinusChecksum = abBufferMessageLength[0];
                 iMessageLengthMinusChecksum -= 3;
                 lstbMessage.AddRange(abBufferMessageLength);
 
@@ -231,7 +228,7 @@ namespace RenmenoBtRaw
                 int iOffset = 0;
                 while (iOffset < iMessageLengthMinusChecksum)
                 {
-                    iBytesRead = s.Read(abBufferMessage, iOffset, iMessageLengthMinusChecksum - iOffset);
+                    iBytesRead = objStream.Read(abBufferMessage, iOffset, iMessageLengthMinusChecksum - iOffset);
                     // When the stream ends mid-frame, the incomplete frame is not returned.
                     if (iBytesRead <= 0) { throw (new System.IO.EndOfStreamException()); }
                     iOffset += iBytesRead;
@@ -257,9 +254,9 @@ namespace RenmenoBtRaw
                 bPumpShutdown = true;
                 evtShutdown.Set();
                 // Close is called before bConnected is cleared, so a failure here leaves
-                // bConnected true. If s is null, as when Connect never succeeded, this throws.
-                s.Close();
-                s.Dispose();
+                // bConnected true. If objStream is null, as when Connect never succeeded, this throws.
+                objStream.Close();
+                objStream.Dispose();
                 bConnected = false;
                 dtmDisconnected = DateTime.Now;
             }
