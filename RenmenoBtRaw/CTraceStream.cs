@@ -35,18 +35,18 @@ namespace RenmenoBtRaw {
         private static Dictionary<TraceStream, string> aStreamNames = null;
 
         /// <summary>
-        /// Returns the stream name with a filled into its format, or null when s has no entry or
-        /// formatting fails, such as when a holds fewer values than the format needs.
+        /// Returns the stream name with aArgs filled into its format, or null when eTraceStream has no
+        /// entry or formatting fails, such as when aArgs holds fewer values than the format needs.
         /// </summary>
-        public static string strStreamName(TraceStream s, object[] a) {
+        public static string strStreamName(TraceStream eTraceStream, object[] aArgs) {
             try {
                 // initialize collection list
                 vInit();
 
                 // An enum value cast from an int outside the list has no entry and falls through
                 // to null.
-                if (aStreamNames.ContainsKey(s)) {
-                    return string.Format(aStreamNames[s], a);
+                if (aStreamNames.ContainsKey(eTraceStream)) {
+                    return string.Format(aStreamNames[eTraceStream], aArgs);
                 }
             } catch (Exception ex) {
                 CTrace.vLogException(ex, null, null, false);
