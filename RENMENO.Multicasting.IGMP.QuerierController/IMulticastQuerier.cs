@@ -1,12 +1,12 @@
 namespace RENMENO.Multicasting.IGMP.QuerierController
 {
     /// <summary>
-    /// Interface of Multicast Querier Cotrollerial to work together of AppDom Controller Client.
+    /// Interface of the Multicast Querier Controller, to work together with the AppDom Controller Client.
     /// </summary>
     public interface IMulticastQuerier
     {
         /// <summary>
-        /// Sendings the igmp querieris.
+        /// Sends the IGMP queries.
         /// </summary>
         /// <param name="igmpVersion">The igmp version.</param>
         /// <param name="timespan">The timespan.</param>

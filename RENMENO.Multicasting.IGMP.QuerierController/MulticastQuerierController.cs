@@ -3,21 +3,21 @@ using System;
 namespace RENMENO.Multicasting.IGMP.QuerierController
 {
     /// <summary>
-    /// Contains controll logic only allows AppDom to controll querier.
+    /// Contains control logic; only allows AppDom to control the querier.
     /// </summary>
     public class MulticastQuerierController : MarshalByRefObject, IMulticastQuerier
     {
-        //Event delegat
+        //Event delegate
         public delegate void SendingIgmpQueriesDelegate(ushort igmpVersion, int timespan, int delay,
             string nic, string multicastIp, byte maxRespTime);
 
         /// <summary>
-        /// Delegates the quqrying igmp querier.
+        /// The delegate that starts the IGMP querier.
         /// </summary>
         public static SendingIgmpQueriesDelegate StartIgmpQuerierEvent { get; set; }
 
         /// <summary>
-        /// Sendings the igmp querieris.
+        /// Sends the IGMP queries.
         /// </summary>
         /// <param name="igmpVersion">The igmp version.</param>
         /// <param name="timespan">The timespan.</param>
